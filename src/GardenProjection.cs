@@ -97,8 +97,8 @@ namespace GardenOfSacrifice
             }
             if (!frames.TryGetValue(camera, out Frame frame))
             {
-                var probe = new GameObject("Domain world-only normals probe") { hideFlags = HideFlags.HideAndDontSave };
-                frame = new Frame { Probe = probe.AddComponent<Camera>(), Layer = layer, Camera = camera,
+                var probeObject = new GameObject("Domain world-only normals probe") { hideFlags = HideFlags.HideAndDontSave };
+                frame = new Frame { Probe = probeObject.AddComponent<Camera>(), Layer = layer, Camera = camera,
                     Sheets = new PropertySheetFactory(), Composite = new CommandBuffer { name = "Garden of Sacrifice botanical world projection" } };
                 frame.Probe.enabled = false;
                 // Before transparent effects, so particles and UI-like effects still draw over the
