@@ -69,7 +69,7 @@ namespace UnityEngine
         internal bool active = true;
         public int layer;
         public Transform transform { get; }
-        public GameObject(string name) { this.name = name; transform = AddComponent<Transform>(); }
+        public GameObject(string name) { this.name = name; transform = new Transform { gameObject = this, awake = true }; components.Add(transform); }
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {

@@ -56,7 +56,6 @@ namespace RoR2
         public float fullCombinedHealth => fullHealth;
         public float combinedHealth => health;
         public bool alive => health > 0;
-        void Awake() => body = GetComponent<CharacterBody>();
         /// <summary>Server only: a body with hidden invincibility rejects the hit; a body at 0 dies.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamage(DamageInfo damageInfo)
@@ -105,7 +104,7 @@ namespace RoR2
         public Vector3 corePosition => transform.position + Vector3.up;
         void Awake()
         {
-            healthComponent = GetComponent<HealthComponent>(); teamComponent = GetComponent<TeamComponent>();
+            healthComponent = GetComponent<HealthComponent>(); healthComponent.body = this; teamComponent = GetComponent<TeamComponent>();
             modelLocator = GetComponent<ModelLocator>(); characterMotor = GetComponent<CharacterMotor>();
         }
         void OnEnable() => instances.Add(this);
