@@ -47,7 +47,7 @@ public sealed class Host : IDisposable
     {
         target = target ?? Enemy;
         target.healthComponent.TakeDamage(new DamageInfo { damage = damage, attacker = Rex.gameObject });
-        Wait(.5f);
+        Wait(.6f);
     }
     public void Press(KeyCode key) { Input.Press(key); Wait(.1f); }
     /// <summary>Fills the meter with four hits and presses the activation key.</summary>
