@@ -38,7 +38,7 @@ while ((line = Console.ReadLine()) != null)
         case "hit":
             var enemy = Nearest(rex.footPosition, TeamIndex.Monster);
             if (enemy) enemy.healthComponent.TakeDamage(new DamageInfo { damage = n, attacker = rex.gameObject, position = enemy.corePosition });
-            Step(.5f); break;
+            Step(.6f); break;
         case "hurt":
             foreach (var body in CharacterBody.readOnlyInstancesList.Where(b => b.isPlayerControlled).ToList())
             {

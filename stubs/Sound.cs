@@ -26,7 +26,7 @@ public static class AkSoundEngine
     public static void Init() => initialized = true;
     public static void Term() { initialized = false; Playing.Clear(); gains.Clear(); }
     public static bool IsInitialized() => initialized;
-    public static float GainOf(GameObject emitter) => gains.TryGetValue(emitter, out var g) ? g : 1f;
+    static float GainOf(GameObject emitter) => gains.TryGetValue(emitter, out var g) ? g : 1f;
     public static uint PostEvent(string eventName, GameObject emitter)
     {
         if (!initialized || !bank.Contains(eventName)) return 0;
