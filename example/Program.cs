@@ -70,16 +70,12 @@ while ((line = Console.ReadLine()) != null)
     }
 }
 
-void Step(float seconds)
+void Step(float seconds) => Engine.Run(seconds, () =>
 {
-    for (float t = 0; t < seconds - 1e-4f; t += Time.fixedDeltaTime)
-    {
-        Engine.Frame();
-        var text = string.Join(" | ", GUI.Drawn).Replace('\n', ' ');
-        if (text != hud && text.Length > 0) Console.WriteLine("[HUD] " + text);
-        hud = text;
-    }
-}
+    var text = string.Join(" | ", GUI.Drawn).Replace('\n', ' ');
+    if (text != hud && text.Length > 0) Console.WriteLine("[HUD] " + text);
+    hud = text;
+});
 
 CharacterBody Nearest(Vector3 point, TeamIndex team) => CharacterBody.readOnlyInstancesList
     .Where(b => b.teamComponent.teamIndex == team && b.healthComponent.alive).OrderBy(b => (b.footPosition - point).sqrMagnitude).FirstOrDefault();

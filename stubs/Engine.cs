@@ -136,7 +136,7 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get => parent == null ? localRotation : parent.rotation * localRotation;
-            set => localRotation = parent == null ? value : new Quaternion(-parent.rotation.x, -parent.rotation.y, -parent.rotation.z, parent.rotation.w) * value;
+            set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
         Vector3 Scaled => parent == null ? localScale : Vector3.Scale(parent.Scaled, localScale);
         public Vector3 position
@@ -145,8 +145,8 @@ namespace UnityEngine
             set
             {
                 if (parent == null) { localPosition = value; return; }
-                var q = parent.rotation; var s = parent.Scaled;
-                var v = new Quaternion(-q.x, -q.y, -q.z, q.w) * (value - parent.position);
+                var s = parent.Scaled;
+                var v = Quaternion.Inverse(parent.rotation) * (value - parent.position);
                 localPosition = new Vector3(v.x / s.x, v.y / s.y, v.z / s.z);
             }
         }
@@ -229,7 +229,7 @@ namespace UnityEngine
             foreach (var message in new[] { "FixedUpdate", "Update" })
                 foreach (var b in running) if (b.started && b.isActiveAndEnabled) Send(b, message);
             GUI.Drawn.Clear();
-            foreach (var b in Running()) if (b.started) Send(b, "OnGUI");
+            foreach (var b in running) if (b.started && b.isActiveAndEnabled) Send(b, "OnGUI");
             foreach (var camera in Object.Live.OfType<Camera>().Where(c => c.isActiveAndEnabled).ToList())
             {
                 Camera.onPreCull?.Invoke(camera);
@@ -238,7 +238,7 @@ namespace UnityEngine
             var doomed = Object.Pending.ToList(); Object.Pending.Clear();
             foreach (var o in doomed) Object.DestroyImmediate(o);
         }
-        public static void Run(float seconds) { for (float t = 0; t < seconds - 1e-4f; t += Time.fixedDeltaTime) Frame(); }
+        public static void Run(float seconds, Action afterFrame = null) { for (float t = 0; t < seconds - 1e-4f; t += Time.fixedDeltaTime) { Frame(); afterFrame?.Invoke(); } }
     }
 }
 
