@@ -70,9 +70,9 @@ public class GardenTests
         using var host = new Host();
         host.Cast(); host.Wait(37);
         Assert.NotNull(host.Clone); Assert.NotEmpty(host.Flowers);
-        host.Ally.healthComponent.health = 50;
-        host.Wait(.6f);
-        Assert.Equal(61, host.Ally.healthComponent.health, 3);
+        var ally = host.Ally.healthComponent; ally.health = 50; float before = 0;
+        while (!host.Domain.State.Cast.Ended) { before = ally.health; host.Wait(.02f); }
+        Assert.Equal(before + 11, ally.health, 3);
         Assert.Null(host.Clone); Assert.Empty(host.Flowers);
         Assert.Equal("GARDEN OF SACRIFICE\n0% charged", host.Hud);
         Assert.False(host.Enemy.HasBuff(RoR2Content.Buffs.Entangle));

@@ -24,7 +24,8 @@ public sealed class Host : IDisposable
 
     public Host(string config = null, bool start = true)
     {
-        Directory.CreateDirectory(ConfigFolder);
+        // Each test's game clock starts a minute in, so no test's timing hangs on the ones run before it.
+        Directory.CreateDirectory(ConfigFolder); Time.time = 60;
         if (config != null) File.WriteAllText(Path.Combine(ConfigFolder, "obdeza.gardenofsacrifice.cfg"), config);
         Paths.ConfigPath = ConfigFolder; ManualLogSource.Output = Log.Add; AkSoundEngine.Output = Sounds.Add;
         if (start) Start();
