@@ -71,7 +71,7 @@ public class GardenTests
         host.Cast(); host.Wait(37);
         Assert.NotNull(host.Clone); Assert.NotEmpty(host.Flowers);
         var ally = host.Ally.healthComponent; ally.health = 50; float before = 0;
-        while (!host.Domain.State.Cast.Ended) { before = ally.health; host.Wait(.02f); }
+        for (int frame = 0; frame < 100 && !host.Domain.State.Cast.Ended; frame++) { before = ally.health; host.Wait(.02f); }
         Assert.Equal(before + 11, ally.health, 3);
         Assert.Null(host.Clone); Assert.Empty(host.Flowers);
         Assert.Equal("GARDEN OF SACRIFICE\n0% charged", host.Hud);
