@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace GardenOfSacrifice {
     internal sealed class GardenVegetation {
-        private readonly Transform parent; private readonly float radius; private readonly Random random;
+        private readonly Transform parent; private readonly float radius; private readonly System.Random random;
         private readonly Batch bark, leaves, flowers, ground; private readonly RealmMesh motes;
         private readonly Vector4[] pulses=new Vector4[48]; private readonly int[] kinds=new int[48];
         private int cursor; private System.Collections.Generic.IEnumerator<int> builder; private float nextMotes;
@@ -15,7 +15,7 @@ namespace GardenOfSacrifice {
         /// garden. With deferred=false the whole Build enumerator is drained here and Ready is true
         /// on return; with deferred=true, Draw advances it a slice at a time.
         /// </summary>
-        internal GardenVegetation(Transform parent,float radius,uint seed,bool deferred=false){this.parent=parent;this.radius=radius;random=new Random((int)seed*7919+271);bark=new Batch(parent,"Ancient fluted trunks, boughs and root buttresses");leaves=new Batch(parent,"Sacred canopy leaves and hanging vines");flowers=new Batch(parent,"Layered living corollas");ground=new Batch(parent,"Meadow grasses and moss flowers");motes=new RealmMesh(parent,"Golden pollen, petals and botanical healing",true,3090);for(int i=0;i<pulses.Length;i++)pulses[i].w=-100;builder=Build().GetEnumerator();if(!deferred)while(builder.MoveNext()){}if(!deferred){builder.Dispose();builder=null;}}
+        internal GardenVegetation(Transform parent,float radius,uint seed,bool deferred=false){this.parent=parent;this.radius=radius;random=new System.Random((int)seed*7919+271);bark=new Batch(parent,"Ancient fluted trunks, boughs and root buttresses");leaves=new Batch(parent,"Sacred canopy leaves and hanging vines");flowers=new Batch(parent,"Layered living corollas");ground=new Batch(parent,"Meadow grasses and moss flowers");motes=new RealmMesh(parent,"Golden pollen, petals and botanical healing",true,3090);for(int i=0;i<pulses.Length;i++)pulses[i].w=-100;builder=Build().GetEnumerator();if(!deferred)while(builder.MoveNext()){}if(!deferred){builder.Dispose();builder=null;}}
         private System.Collections.Generic.IEnumerable<int> Build(){
             int q=GardenSettings.Quality.Value;
             // Angles step by about 2.4 radians, the golden angle, so trees spread around the
