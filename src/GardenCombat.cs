@@ -1,9 +1,6 @@
 using EntityStates.Treebot.Weapon;
 using HarmonyLib;
-using BepInEx;
 using RoR2;
-using RoR2.Projectile;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;

@@ -1,4 +1,3 @@
-using EntityStates.Treebot;
 using EntityStates.Treebot.TreebotFlower;
 using HarmonyLib;
 using RoR2;

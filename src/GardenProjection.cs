@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
-using EntityStates;
-using HG;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.Networking;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
-using BepInEx.Configuration;
 
 namespace GardenOfSacrifice
 {

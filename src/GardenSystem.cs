@@ -1,4 +1,3 @@
-using System.Linq;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -4,7 +4,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using RoR2;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -256,15 +256,3 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => active;
     }
 }
-
-namespace UnityEngine.Events
-{
-    // The plug-in imports this namespace and calls nothing in it.
-    internal delegate void UnityAction();
-}
-
-namespace HG
-{
-    // The game's utility namespace: the plug-in imports it and calls nothing in it.
-    internal static class ArrayUtils { }
-}
