@@ -77,20 +77,19 @@ namespace GardenOfSacrifice {
             // Vertices are not shared, so each triangle can be moved and coloured on its own.
             for(int y=0;y<Rows;y++)for(int x=0;x<Columns;x++){Face(p,Point(x,y),Point(x,y+1),Point(x+1,y));Face(p,Point(x+1,y),Point(x,y+1),Point(x+1,y+1));}            rest=p.ToArray();vertices=new Vector3[rest.Length];colors=new Color[rest.Length];innerColors=new Color[rest.Length];
             int count=rest.Length/3;normals=new Vector3[count];wave=new float[count];seed=new float[count];
-            // Each face gets 12 edge vertices (3 edges with 4 quad corners each). The extra 216
-            // are Shards*3 vertices, one triangle per shard.
-            edgeVertices=new Vector3[count*12+216];edgeColors=new Color[edgeVertices.Length];
-            // count*Rows gives 18 indices per face, which is 3 edge quads of 6 indices each, so
-            // this sizing holds only while Rows is 18. The last 216 indices cover the shard
-            // triangles.
-            var triangles=new int[rest.Length];var edgeTriangles=new int[count*Rows+216];
+            // Each face gets 12 edge vertices (3 edges with 4 quad corners each), and each shard
+            // one triangle of 3.
+            edgeVertices=new Vector3[count*12+Shards*3];edgeColors=new Color[edgeVertices.Length];
+            // Each face gets 18 edge indices, 3 edge quads of 6 indices each; the last Shards*3
+            // indices cover the shard triangles.
+            var triangles=new int[rest.Length];var edgeTriangles=new int[count*18+Shards*3];
             for(int i=0;i<rest.Length;i++)triangles[i]=i;
             // Each seed is the fractional part of f*0.618034, which spreads the values evenly over
             // [0,1). Wave delays the lower faces: a top face with normal.y=1 gets only seed*.12,
             // and one with normal.y=0 gets .43 plus up to .12.
             for(int f=0;f<count;f++){normals[f]=((rest[f*3]+rest[f*3+1]+rest[f*3+2])/3f).normalized;seed[f]=Mathf.Repeat(f*.618034f,1f);wave[f]=Mathf.Clamp01((1f-normals[f].y)*.43f+seed[f]*.12f);
-                for(int e=0;e<3;e++){int i=f*12+e*4,s=f*Rows+e*6;edgeTriangles[s]=i;edgeTriangles[s+1]=i+2;edgeTriangles[s+2]=i+1;edgeTriangles[s+3]=i+1;edgeTriangles[s+4]=i+2;edgeTriangles[s+5]=i+3;}}
-            for(int i=0;i<216;i++)edgeTriangles[count*Rows+i]=count*12+i;
+                for(int e=0;e<3;e++){int i=f*12+e*4,s=f*18+e*6;edgeTriangles[s]=i;edgeTriangles[s+1]=i+2;edgeTriangles[s+2]=i+1;edgeTriangles[s+3]=i+1;edgeTriangles[s+4]=i+2;edgeTriangles[s+5]=i+3;}}
+            for(int i=0;i<Shards*3;i++)edgeTriangles[count*18+i]=count*12+i;
             facets=MakeMesh("Black exterior facets",exterior,out outsideRenderer);
             insideMesh=MakeMesh("Translucent interior facets",interior,out insideRenderer);
             cracks=MakeMesh("Crimson fracture network",edgeMaterial,out edgeRenderer);
