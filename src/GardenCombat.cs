@@ -29,7 +29,6 @@ namespace GardenOfSacrifice
         }
         internal static void Summon(RexDomain d)
         {
-            CharacterBody b;
             if (!NetworkServer.active || !d.Active || !d.Body.master || !DirectorCore.instance) return;
             MasterCopySpawnCard card = MasterCopySpawnCard.FromMaster(d.Body.master, false, false, m =>
             {
@@ -59,7 +58,7 @@ namespace GardenOfSacrifice
                 {
                     d.Clone = spawned.GetComponent<CharacterMaster>();
                     if (d.Clone)
-                    { b = d.Clone.GetBody(); if (b) d.Clone.GetComponent<GardenClone>().BodyStarted(b); GardenSystem.Pulse(point, 1); }
+                    { CharacterBody b = d.Clone.GetBody(); if (b) d.Clone.GetComponent<GardenClone>().BodyStarted(b); GardenSystem.Pulse(point, 1); }
                 }
                 else Plugin.Log.LogWarning("Garden: clone placement failed.");
             }
@@ -104,11 +103,11 @@ namespace GardenOfSacrifice
             }
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> input)
             {
-                MethodInfo expectedDamage = AccessTools.Method(typeof(HealthComponent), nameof(HealthComponent.TakeDamage), new[] { typeof(DamageInfo) });
+                MethodInfo takeDamage = AccessTools.Method(typeof(HealthComponent), nameof(HealthComponent.TakeDamage), new[] { typeof(DamageInfo) });
                 int replaced = 0;
                 foreach (CodeInstruction instruction in input)
                 {
-                    if (instruction.Calls(expectedDamage))
+                    if (instruction.Calls(takeDamage))
                     {
                         // Uses a static call instead of a virtual one. The health component and
                         // damage info stay on the stack and become PayAbilityCost's two arguments.
@@ -126,7 +125,7 @@ namespace GardenOfSacrifice
         [HarmonyPatch(typeof(CharacterBody), nameof(CharacterBody.RecalculateStats))]
         private static class CloneStats
         {
-            private static readonly System.Reflection.PropertyInfo Damage = AccessTools.Property(typeof(CharacterBody), nameof(CharacterBody.damage));
+            private static readonly PropertyInfo Damage = AccessTools.Property(typeof(CharacterBody), nameof(CharacterBody.damage));
             private static void Postfix(CharacterBody __instance)
             {
                 if (!NetworkServer.active || !__instance.master) return;

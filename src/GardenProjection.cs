@@ -136,7 +136,7 @@ namespace GardenOfSacrifice
             command.Blit(BuiltinRenderTextureType.CameraTarget, copy);
             // Corner ray directions, divided by their dot with forward so each has unit depth; the
             // shader interpolates them by screen UV to rebuild world rays.
-            Ray originRay = camera.ViewportPointToRay(new Vector3(0, 0, 0)); Vector3 origin = originRay.direction;
+            Vector3 origin = camera.ViewportPointToRay(new Vector3(0, 0, 0)).direction;
             Vector3 right = camera.ViewportPointToRay(new Vector3(1, 0, 0)).direction;
             Vector3 up = camera.ViewportPointToRay(new Vector3(0, 1, 0)).direction;
             Vector3 forward = camera.transform.forward;

@@ -7,7 +7,7 @@ namespace GardenOfSacrifice {
         private readonly Transform parent; private readonly float radius; private readonly System.Random random;
         private readonly Batch bark, leaves, flowers, ground; private readonly RealmMesh motes;
         private readonly Vector4[] pulses=new Vector4[48]; private readonly int[] kinds=new int[48];
-        private int cursor; private System.Collections.Generic.IEnumerator<int> builder; private float nextMotes;
+        private int cursor; private IEnumerator<int> builder; private float nextMotes;
         internal bool Ready => builder == null;
         /// <summary>
         /// Seeding mixes the seed with fixed constants, so the same seed always grows the same
@@ -15,7 +15,7 @@ namespace GardenOfSacrifice {
         /// on return; with deferred=true, Draw advances it a slice at a time.
         /// </summary>
         internal GardenVegetation(Transform parent,float radius,uint seed,bool deferred=false){this.parent=parent;this.radius=radius;random=new System.Random((int)seed*7919+271);bark=new Batch(parent,"Ancient fluted trunks, boughs and root buttresses");leaves=new Batch(parent,"Sacred canopy leaves and hanging vines");flowers=new Batch(parent,"Layered living corollas");ground=new Batch(parent,"Meadow grasses and moss flowers");motes=new RealmMesh(parent,"Golden pollen, petals and botanical healing",true,3090);for(int i=0;i<pulses.Length;i++)pulses[i].w=-100;builder=Build().GetEnumerator();if(!deferred)while(builder.MoveNext()){}if(!deferred){builder.Dispose();builder=null;}}
-        private System.Collections.Generic.IEnumerable<int> Build(){
+        private IEnumerable<int> Build(){
             int q=GardenSettings.Quality.Value;
             // Angles step by about 2.4 radians, the golden angle, so trees spread around the
             // circle without clustering. Some of them may find no ground.
@@ -172,8 +172,7 @@ namespace GardenOfSacrifice {
                     float x=(Mathf.Sin(wave)*cz+Mathf.Cos(wave)*sx)*Mathf.Sin(age*.3f+group.Anchor.z*.15f);
                     // Only the batch animated with sway 0.8 (flowers) breathes.
                     float z=Mathf.Cos(wave*.73f+age*.5475f),foliageBreath=sway==.8f?1+.045f*Mathf.Sin(age*.7f+group.Anchor.x):1;
-                    float length=sway;
-                    for(int i=group.First;i<group.End;i++){Vector3 l=local[i];current[i]=group.Anchor+new Vector3((l.x*foliageBreath+x*windX[i]*length)*bloom,l.y*arrived,(l.z*foliageBreath+z*windZ[i]*length)*bloom);}
+                    for(int i=group.First;i<group.End;i++){Vector3 l=local[i];current[i]=group.Anchor+new Vector3((l.x*foliageBreath+x*windX[i]*sway)*bloom,l.y*arrived,(l.z*foliageBreath+z*windZ[i]*sway)*bloom);}
                 }Mesh.Mesh.vertices=current;if(sway==0&&complete)settled=true;
             }
             private struct Group{internal int First,End;internal Vector3 Anchor;internal float Arrival;}
