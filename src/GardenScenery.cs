@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
-using DebrisController = RoR2.DebrisController;
 
 namespace GardenOfSacrifice
 {
